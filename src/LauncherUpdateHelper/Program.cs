@@ -145,9 +145,9 @@ internal static class Program
                 // The recovery stage is checked again right before waiting; the returned value is
                 // not used.
                 LauncherUpdateInstaller.ValidateRecoveryStage(profile.Trust, installRoot, stage);
-                using var wait_only = CancellationTokenSource.CreateLinkedTokenSource(global.Token);
-                wait_only.CancelAfter(TimeSpan.FromSeconds(wait));
-                await WaitBlockers(profile.Trust, installRoot, blockerList, wait_only.Token).ConfigureAwait(false);
+                using var waitOnly = CancellationTokenSource.CreateLinkedTokenSource(global.Token);
+                waitOnly.CancelAfter(TimeSpan.FromSeconds(wait));
+                await WaitBlockers(profile.Trust, installRoot, blockerList, waitOnly.Token).ConfigureAwait(false);
                 var recovered = await LauncherUpdateInstaller.RecoverAsync(profile.Trust, installRoot, stage).ConfigureAwait(false);
                 Result(recovered.Applied ? "Applied" : recovered.Restored ? "Restored" : "Failed", recovered.Code);
                 return recovered.Applied ? 0 : recovered.Restored ? 20 : 21;
